@@ -1,0 +1,11 @@
+namespace NVR.Core.Enums;
+
+/// <summary>
+/// Overall outcome of the last camera connection test.
+/// </summary>
+public enum CameraTestResult
+{
+    Unknown,
+    Success,
+    Failed
+}

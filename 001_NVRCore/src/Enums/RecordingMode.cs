@@ -1,0 +1,11 @@
+namespace NVR.Core.Enums;
+
+/// <summary>
+/// How a camera records; Off disables recording.
+/// </summary>
+public enum RecordingMode
+{
+    Off,
+    Continuous,
+    MotionTriggered
+}
