@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using LibVLCSharp.Shared;
+using NVR.Video.Services;
 
 namespace NVR.Video;
 

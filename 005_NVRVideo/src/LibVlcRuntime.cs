@@ -17,7 +17,7 @@ public static class LibVlcRuntime
     {
         // Core.Initialize loads the native libvlc libraries and must run before the LibVLC
         // constructor.
-        Core.Initialize();
+        LibVLCSharp.Shared.Core.Initialize();
         return new LibVLC();
     });
 

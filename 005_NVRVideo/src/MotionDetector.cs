@@ -1,3 +1,5 @@
+using NVR.Video.Services;
+
 namespace NVR.Video;
 
 /// <summary>

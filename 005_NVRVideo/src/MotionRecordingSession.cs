@@ -1,6 +1,7 @@
 using NVR.Core.Enums;
 using NVR.Core.Interfaces;
 using NVR.Onvif;
+using NVR.Video.Services;
 
 namespace NVR.Video;
 

@@ -112,7 +112,7 @@ public class CameraTestService : ICameraTestService
         if (!rtspOk)
             return new CameraTestResultInfo(
                 Success: false,
-                FailureStage: TestFailureStage.RtspStream,
+                FailureStage: TestFailureStage.RtspNegotiationFailed,
                 Message: rtspDetail,
                 StreamUri: streamUri,
                 Manufacturer: deviceInfo.Manufacturer,
@@ -210,16 +210,16 @@ public class CameraTestService : ICameraTestService
     }
 
     private static CameraTestResultInfo TcpUnreachable(string message) =>
-        Failure(TestFailureStage.TcpConnection, message);
+        Failure(TestFailureStage.TcpUnreachable, message);
 
     private static CameraTestResultInfo ServiceUnreachable(string message) =>
-        Failure(TestFailureStage.OnvifService, message);
+        Failure(TestFailureStage.OnvifUnreachable, message);
 
     private static CameraTestResultInfo AuthenticationFailed(string message) =>
-        Failure(TestFailureStage.Authentication, message);
+        Failure(TestFailureStage.AuthenticationFailed, message);
 
     private static CameraTestResultInfo StreamNegotiationFailed(string message) =>
-        Failure(TestFailureStage.StreamNegotiation, message);
+        Failure(TestFailureStage.NoStreamProfile, message);
 
     /// <summary>
     /// All early failures clear the device details, because nothing past the failed stage is

@@ -138,14 +138,14 @@ public class RecordingCoordinator : IDisposable
             TimeSpan.FromSeconds(Math.Max(5, settings.PostRollSeconds)),
             credentialedStreamUrl);
 
-        if (settings.MotionSource is MotionSource.FrameDiff or MotionSource.Both)
+        if (settings.MotionSource is MotionSource.FrameDiff or MotionSource.Either)
         {
             motionSession.StartFrameDiff(settings.MotionSensitivity);
         }
 
         // "is A or B && c" parses as "(is A or B) && c", so the ONVIF capability flag applies only
         // to the event sources.
-        if (settings.MotionSource is MotionSource.OnvifEvents or MotionSource.Both && camera.SupportsOnvifEvents)
+        if (settings.MotionSource is MotionSource.OnvifEvents or MotionSource.Either && camera.SupportsOnvifEvents)
         {
             var eventsUrl = await TryResolveEventsUrlAsync(camera, ct);
             // If the events address cannot be resolved, the session keeps running with frame-diff
