@@ -31,6 +31,14 @@ public partial class UsersView : UserControl
         }
     }
 
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is UsersViewModel vm)
+        {
+            _ = vm.LoadCommand.ExecuteAsync(null);
+        }
+    }
+
     private void OnEditRequested(object? sender, User? user)
     {
         var window = App.Services.GetRequiredService<AddEditUserWindow>();
