@@ -10,6 +10,7 @@ public partial class MainWindow : Window
 {
     private readonly MainViewModel _viewModel;
     private readonly DispatcherTimer _refreshTimer = new() { Interval = TimeSpan.FromSeconds(2) };
+    private Grid? _slotGrid;
 
     public MainWindow(MainViewModel viewModel)
     {
@@ -17,28 +18,29 @@ public partial class MainWindow : Window
         DataContext = _viewModel = viewModel;
         _refreshTimer.Tick += (_, _) => _viewModel.RefreshSlots();
         _refreshTimer.Start();
+        _viewModel.PropertyChanged += (_, args) =>
+        {
+            if (args.PropertyName == nameof(MainViewModel.GridSize)) LayoutSlotGrid();
+        };
     }
 
     /// <summary>Gives the slot grid GridSize rows and columns, now and whenever the size changes.</summary>
     private void OnSlotGridLoaded(object sender, RoutedEventArgs e)
     {
-        var grid = (Grid)sender;
-        void Layout()
-        {
-            grid.RowDefinitions.Clear();
-            grid.ColumnDefinitions.Clear();
-            for (var i = 0; i < _viewModel.GridSize; i++)
-            {
-                grid.RowDefinitions.Add(new RowDefinition());
-                grid.ColumnDefinitions.Add(new ColumnDefinition());
-            }
-        }
+        _slotGrid = (Grid)sender;
+        LayoutSlotGrid();
+    }
 
-        Layout();
-        _viewModel.PropertyChanged += (_, args) =>
+    private void LayoutSlotGrid()
+    {
+        if (_slotGrid is null) return;
+        _slotGrid.RowDefinitions.Clear();
+        _slotGrid.ColumnDefinitions.Clear();
+        for (var i = 0; i < _viewModel.GridSize; i++)
         {
-            if (args.PropertyName == nameof(MainViewModel.GridSize)) Layout();
-        };
+            _slotGrid.RowDefinitions.Add(new RowDefinition());
+            _slotGrid.ColumnDefinitions.Add(new ColumnDefinition());
+        }
     }
 
     private async void OnSlotCameraSelected(object sender, SelectionChangedEventArgs e)
