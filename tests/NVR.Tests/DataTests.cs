@@ -128,14 +128,16 @@ public class DataTests : IDisposable
         Assert.NotEqual(0, appSettings.Id);
         appSettings.MediaRootFolder = "/media";
         await app.SaveAsync(appSettings);
-        Assert.Equal((appSettings.Id, "/media"), ((await app.GetAsync()).Id, (await app.GetAsync()).MediaRootFolder));
+        var reread = await app.GetAsync();
+        Assert.Equal((appSettings.Id, "/media"), (reread.Id, reread.MediaRootFolder));
 
         var remote = new RemoteAccessSettingsRepository(_db.Factory);
         var remoteSettings = await remote.GetAsync();
         Assert.NotEqual(0, remoteSettings.Id);
         remoteSettings.Port = 9443;
         await remote.SaveAsync(remoteSettings);
-        Assert.Equal((remoteSettings.Id, 9443), ((await remote.GetAsync()).Id, (await remote.GetAsync()).Port));
+        var rereadRemote = await remote.GetAsync();
+        Assert.Equal((remoteSettings.Id, 9443), (rereadRemote.Id, rereadRemote.Port));
     }
 
     [Fact]
