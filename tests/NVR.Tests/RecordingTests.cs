@@ -67,6 +67,9 @@ public class RecordingTests : IDisposable
         return (await ClipsAsync(cameraId)).OrderBy(c => c.StartTime).FirstOrDefault();
     }
 
+    private Task<bool> SegmentHasDataAsync() => CameraFixture.WaitUntilAsync(
+        () => Directory.Exists(CameraFolder) && Directory.GetFiles(CameraFolder, "*.mkv").Any(f => new FileInfo(f).Length > 4096), Timeout);
+
     private string CameraFolder => Path.Combine(_mediaRoot, "Front Door", DateTimeOffset.Now.ToString("yyyy-MM-dd"));
 
     [Fact]
@@ -78,8 +81,7 @@ public class RecordingTests : IDisposable
         await _coordinator.TickAsync(CancellationToken.None);
 
         Assert.True(_coordinator.IsCameraRecording(camera.Id));
-        Assert.True(await CameraFixture.WaitUntilAsync(
-            () => Directory.Exists(CameraFolder) && Directory.GetFiles(CameraFolder, "*.mkv").Any(f => new FileInfo(f).Length > 4096), Timeout));
+        Assert.True(await SegmentHasDataAsync());
 
         camera = (await _cameras.GetByIdAsync(camera.Id))!;
         camera.Enabled = false;
@@ -107,7 +109,7 @@ public class RecordingTests : IDisposable
         await _coordinator.TickAsync(CancellationToken.None);
 
         Assert.True(await CameraFixture.WaitUntilAsync(() => _coordinator.IsCameraRecording(camera.Id), Timeout));
-        await Task.Delay(3000);
+        Assert.True(await SegmentHasDataAsync());
         _coordinator.Dispose();
         var clip = await WaitForClipAsync(camera.Id);
         Assert.Equal(RecordingTriggerType.Motion, clip?.TriggerType);
@@ -157,7 +159,8 @@ public class RecordingTests : IDisposable
         await UseMediaRootAsync();
         await _coordinator.TickAsync(CancellationToken.None);
         Assert.True(_coordinator.IsCameraRecording(camera.Id));
-        await Task.Delay(3000);
+        // A segment stores a clip row only once it holds data.
+        Assert.True(await SegmentHasDataAsync());
 
         // The restart closes the running segment, which stores its clip, and opens a new one.
         camera = (await _cameras.GetByIdAsync(camera.Id))!;
