@@ -103,6 +103,10 @@ public class OnvifMotionMonitor : IDisposable
                 // arrives out of order.
                 foreach (var state in states.OrderBy(s => s.Timestamp))
                 {
+                    // A batch that arrives after Stop or a restart belongs to a loop that has ended.
+                    if (ct.IsCancellationRequested)
+                        return;
+
                     // Only the false-to-true edge raises the event; repeated true states do not.
                     if (state.IsMotion && !_lastKnownMotion)
                         MotionDetected?.Invoke(this, EventArgs.Empty);

@@ -24,9 +24,12 @@ internal static class OnvifNamespaces
     /// </summary>
     public static readonly XNamespace Wsdd  = "http://schemas.xmlsoap.org/ws/2005/04/discovery";
     /// <summary>
-    /// The 2004/08 addressing namespace; a response whose Address uses another namespace yields no
-    /// subscription address.
+    /// The 2004/08 addressing namespace that WS-Discovery messages use.
     /// </summary>
     public static readonly XNamespace Wsa   = "http://schemas.xmlsoap.org/ws/2004/08/addressing";
+    /// <summary>
+    /// The 2005/08 addressing namespace of the events service's subscription references.
+    /// </summary>
+    public static readonly XNamespace Wsa5  = "http://www.w3.org/2005/08/addressing";
     public static readonly XNamespace Wsnt  = "http://docs.oasis-open.org/wsn/b-2";
 }

@@ -15,11 +15,11 @@ public class OnvifSoapClient
     private readonly HttpClient _httpClient;
 
     /// <summary>
-    /// The 8-second default must exceed a pull's server-side wait; PullTimeout is 10 seconds, so a
-    /// quiet camera's long poll can time out here and force a re-subscribe.
+    /// The 15-second default must exceed a pull's server-side wait; PullTimeout is 10 seconds, so a
+    /// quiet camera's long poll is answered before the client gives up.
     /// </summary>
     public OnvifSoapClient(HttpClient? httpClient = null)
-        => _httpClient = httpClient ?? new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
+        => _httpClient = httpClient ?? new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 
     // ------------------------------------------------------------------
     // Probe ops — no WS-UsernameToken required
@@ -57,7 +57,7 @@ public class OnvifSoapClient
             new XElement(OnvifNamespaces.Tds + "Category", "All"));
         var doc = await PostAsync(deviceServiceUrl, body, WsUsernameTokenBuilder.BuildSecurityHeader(username, password), ct);
 
-        var caps = doc.Descendants(OnvifNamespaces.Tt + "Capabilities").FirstOrDefault();
+        var caps = doc.Descendants(OnvifNamespaces.Tds + "Capabilities").FirstOrDefault();
         return new OnvifCapabilities(
             MediaXAddr:   caps?.Element(OnvifNamespaces.Tt + "Media")?.Element(OnvifNamespaces.Tt + "XAddr")?.Value,
             EventsXAddr:  caps?.Element(OnvifNamespaces.Tt + "Events")?.Element(OnvifNamespaces.Tt + "XAddr")?.Value);
@@ -121,7 +121,7 @@ public class OnvifSoapClient
 
         return doc.Descendants(OnvifNamespaces.Tev + "SubscriptionReference")
             .FirstOrDefault()?
-            .Descendants(OnvifNamespaces.Wsa + "Address")
+            .Descendants(OnvifNamespaces.Wsa5 + "Address")
             .FirstOrDefault()?.Value;
     }
 

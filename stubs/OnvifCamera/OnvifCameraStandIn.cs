@@ -1,7 +1,8 @@
 // Stand-in for an ONVIF IP camera (a device), so the NVR can be run and tested without one.
-// It answers the SOAP 1.2 calls the NVR's OnvifSoapClient makes, in the elements it reads, checks
+// It answers the SOAP 1.2 calls the NVR's OnvifSoapClient makes, in the standard message form, checks
 // the WS-UsernameToken PasswordDigest for real, reports an IsMotion state that flips on a fixed
-// period, answers WS-Discovery probes, and serves a looping h264 clip as HTTP MPEG-TS through
+// period, holding each pull until that state changes or the pull's timeout passes, answers
+// WS-Discovery probes, and serves a looping h264 clip as HTTP MPEG-TS through
 // LibVLC (Debian's libvlc has no RTSP client, so GetStreamUri returns that http URL).
 using System.Net;
 using System.Net.NetworkInformation;
@@ -39,6 +40,7 @@ public sealed class OnvifCameraStandIn : IDisposable
     private static readonly XNamespace Wsse = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
     private static readonly XNamespace Wsu = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd";
     private static readonly XNamespace Wsa = "http://schemas.xmlsoap.org/ws/2004/08/addressing";
+    private static readonly XNamespace Wsa5 = "http://www.w3.org/2005/08/addressing";
     private static readonly XNamespace Wsdd = "http://schemas.xmlsoap.org/ws/2005/04/discovery";
     private static readonly XNamespace Wsnt = "http://docs.oasis-open.org/wsn/b-2";
     private static readonly IPAddress DiscoveryGroup = IPAddress.Parse("239.255.255.250");
@@ -46,7 +48,8 @@ public sealed class OnvifCameraStandIn : IDisposable
     private readonly OnvifCameraOptions _options;
     private readonly HttpListener _http = new();
     private readonly CancellationTokenSource _cts = new();
-    private readonly HashSet<string> _subscriptions = new();
+    /// <summary>Each subscription's last reported IsMotion state; null until its first pull.</summary>
+    private readonly Dictionary<string, bool?> _subscriptions = new();
     private readonly string _endpointAddress = $"urn:uuid:{Guid.NewGuid()}";
     private readonly DateTime _startedUtc = DateTime.UtcNow;
     private UdpClient? _discovery;
@@ -155,7 +158,7 @@ public sealed class OnvifCameraStandIn : IDisposable
                     new XElement(Tds + "HardwareId", "stand-in")));
             case "GetCapabilities":
                 return (200, new XElement(Tds + "GetCapabilitiesResponse",
-                    new XElement(Tt + "Capabilities",
+                    new XElement(Tds + "Capabilities",
                         new XElement(Tt + "Device", new XElement(Tt + "XAddr", DeviceServiceUrl)),
                         new XElement(Tt + "Events", new XElement(Tt + "XAddr", $"{BaseUrl}/events_service")),
                         new XElement(Tt + "Media", new XElement(Tt + "XAddr", $"{BaseUrl}/media_service")))));
@@ -174,9 +177,9 @@ public sealed class OnvifCameraStandIn : IDisposable
                         new XElement(Tt + "Timeout", "PT0S"))));
             case "CreatePullPointSubscription":
                 var id = Guid.NewGuid().ToString("N");
-                lock (_subscriptions) _subscriptions.Add(id);
+                lock (_subscriptions) _subscriptions.Add(id, null);
                 return (200, new XElement(Tev + "CreatePullPointSubscriptionResponse",
-                    new XElement(Tev + "SubscriptionReference", new XElement(Wsa + "Address", $"{BaseUrl}/subscription/{id}")),
+                    new XElement(Tev + "SubscriptionReference", new XElement(Wsa5 + "Address", $"{BaseUrl}/subscription/{id}")),
                     new XElement(Wsnt + "CurrentTime", XmlConvert.ToString(now, XmlDateTimeSerializationMode.Utc)),
                     new XElement(Wsnt + "TerminationTime", XmlConvert.ToString(now.AddMinutes(5), XmlDateTimeSerializationMode.Utc))));
             case "PullMessages":
@@ -187,32 +190,36 @@ public sealed class OnvifCameraStandIn : IDisposable
     }
 
     /// <summary>
-    /// Waits a little, as a device holds a pull until it has news, then reports the current
-    /// IsMotion state.
+    /// Holds the pull, as a device does, until the IsMotion state differs from the one this
+    /// subscription last got or the pull's timeout passes; then reports the new state, or nothing.
     /// </summary>
     private async Task<(int, XElement)> PullMessagesAsync(string subscriptionId, XElement operation)
     {
+        bool? reported;
         lock (_subscriptions)
         {
-            if (!_subscriptions.Contains(subscriptionId))
+            if (!_subscriptions.TryGetValue(subscriptionId, out reported))
                 return (400, Fault("Receiver", "Unknown subscription"));
         }
 
-        var requested = XmlConvert.ToTimeSpan(operation.Element(Tev + "Timeout")?.Value ?? "PT1S");
-        await Task.Delay(requested < TimeSpan.FromSeconds(1) ? requested : TimeSpan.FromSeconds(1), _cts.Token);
+        var deadline = DateTime.UtcNow + XmlConvert.ToTimeSpan(operation.Element(Tev + "Timeout")?.Value ?? "PT1S");
+        while (IsMotion == reported && DateTime.UtcNow < deadline)
+            await Task.Delay(100, _cts.Token);
+        var isMotion = IsMotion;
+        lock (_subscriptions) _subscriptions[subscriptionId] = isMotion;
 
         var now = DateTime.UtcNow;
         return (200, new XElement(Tev + "PullMessagesResponse",
             new XElement(Tev + "CurrentTime", XmlConvert.ToString(now, XmlDateTimeSerializationMode.Utc)),
             new XElement(Tev + "TerminationTime", XmlConvert.ToString(now.AddMinutes(5), XmlDateTimeSerializationMode.Utc)),
-            new XElement(Wsnt + "NotificationMessage",
+            isMotion == reported ? null : new XElement(Wsnt + "NotificationMessage",
                 new XElement(Wsnt + "Topic", "tns1:VideoSource/MotionAlarm"),
                 new XElement(Wsnt + "Message",
                     new XElement(Tt + "Message",
                         new XAttribute("UtcTime", XmlConvert.ToString(now, XmlDateTimeSerializationMode.Utc)),
-                        new XAttribute("PropertyOperation", "Changed"),
+                        new XAttribute("PropertyOperation", reported is null ? "Initialized" : "Changed"),
                         new XElement(Tt + "Source", new XElement(Tt + "SimpleItem", new XAttribute("Name", "Source"), new XAttribute("Value", "video_source_1"))),
-                        new XElement(Tt + "Data", new XElement(Tt + "SimpleItem", new XAttribute("Name", "IsMotion"), new XAttribute("Value", IsMotion ? "true" : "false"))))))));
+                        new XElement(Tt + "Data", new XElement(Tt + "SimpleItem", new XAttribute("Name", "IsMotion"), new XAttribute("Value", isMotion ? "true" : "false"))))))));
     }
 
     /// <summary>PasswordDigest = Base64(SHA-1(nonce + created + password)).</summary>

@@ -90,4 +90,24 @@ public class OnvifTests(CameraFixture fixture)
         await CameraFixture.WaitUntilAsync(() => !fixture.Camera.IsMotion, period * 2);
         Assert.Equal(1, events);
     }
+
+    [Fact]
+    public async Task PullMessages_WaitsOutAQuietCamerasPullTimeout()
+    {
+        var options = new OnvifCameraOptions
+        {
+            Port = CameraFixture.FreePort(), VideoPort = CameraFixture.FreePort(), MotionPeriod = TimeSpan.FromHours(1), Discovery = false,
+        };
+        using var quiet = new OnvifCameraStandIn(options);
+        quiet.Start();
+        var client = new OnvifSoapClient();
+        var capabilities = await client.GetCapabilitiesAsync(quiet.DeviceServiceUrl, options.Username, options.Password);
+        var address = await client.CreatePullPointSubscriptionAsync(capabilities.EventsXAddr!, options.Username, options.Password);
+
+        // The first pull gets the initial state; the next has nothing to report for the monitor's
+        // whole 10 s pull.
+        var pullTimeout = TimeSpan.FromSeconds(10);
+        Assert.Single(await client.PullMessagesAsync(address!, options.Username, options.Password, pullTimeout));
+        Assert.Empty(await client.PullMessagesAsync(address!, options.Username, options.Password, pullTimeout));
+    }
 }
