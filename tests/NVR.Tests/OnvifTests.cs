@@ -58,6 +58,22 @@ public class OnvifTests(CameraFixture fixture)
             cts.Cancel();
             listener.Stop();
         }
+
+        // A service that answers the unauthenticated call and then goes away has not refused the
+        // login.
+        var port = CameraFixture.FreePort();
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        _ = Task.Run(async () =>
+        {
+            var first = await http.GetContextAsync();
+            first.Response.KeepAlive = false;
+            await first.Response.OutputStream.WriteAsync("<s:Envelope xmlns:s=\"http://www.w3.org/2003/05/soap-envelope\"><s:Body/></s:Envelope>"u8.ToArray());
+            first.Response.Close();
+            http.Stop();
+        });
+        Assert.Equal(TestFailureStage.OnvifUnreachable, (await _tester.TestConnectionAsync(Request(port: port))).FailureStage);
     }
 
     [Fact]

@@ -56,7 +56,12 @@ public class CameraTestService : ICameraTestService
         {
             return AuthenticationFailed($"Authentication failed — check username/password. ({ex.Message})");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is HttpRequestException || (ex is OperationCanceledException && !ct.IsCancellationRequested))
+        {
+            // A timeout or network error is the service going silent, not a refused login.
+            return ServiceUnreachable($"The ONVIF service at {deviceServiceUrl} stopped answering. ({ex.Message})");
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Any other error here is also reported as an authentication failure, since the
             // service already answered an unauthenticated call.
@@ -76,7 +81,7 @@ public class CameraTestService : ICameraTestService
             profiles = await _onvifClient.GetProfilesAsync(
                 mediaServiceUrl, request.Username, request.Password, onvifCts.Token);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             return StreamNegotiationFailed($"Could not read camera media profiles. ({ex.Message})");
         }
@@ -94,7 +99,7 @@ public class CameraTestService : ICameraTestService
             streamUri = await _onvifClient.GetStreamUriAsync(
                 mediaServiceUrl, profile.Token, request.Username, request.Password, onvifCts.Token);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             return StreamNegotiationFailed($"Could not retrieve the RTSP stream URI. ({ex.Message})");
         }
@@ -190,11 +195,12 @@ public class CameraTestService : ICameraTestService
 
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeoutCts.CancelAfter(RtspProbeTimeout);
-            // Both the timeout and caller cancellation complete the probe as false, so this method
-            // reports cancellation as a failure and does not throw.
+            // Both the timeout and caller cancellation complete the probe as false; caller
+            // cancellation then propagates instead of becoming a failed result.
             await using var registration = timeoutCts.Token.Register(() => tcs.TrySetResult(false));
 
             var result = await tcs.Task;
+            ct.ThrowIfCancellationRequested();
             return result
                 ? (true, "RTSP stream negotiated successfully.")
                 : (false, "RTSP stream negotiation failed or timed out.");
