@@ -17,6 +17,9 @@ internal class ActiveCameraRecording : IDisposable
 
     public MotionRecordingSession? MotionSession { get; init; }
 
+    /// <summary>Set while the ONVIF events address could not be resolved; each tick tries again.</summary>
+    public bool OnvifEventsPending { get; set; }
+
     /// <summary>
     /// A continuous recorder always counts as recording; a motion session counts only while its
     /// recorder is open.

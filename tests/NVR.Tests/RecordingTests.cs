@@ -3,6 +3,7 @@ using NVR.Core.Entities;
 using NVR.Core.Enums;
 using NVR.Data.Security;
 using NVR.Data.Services;
+using NVR.Stubs.OnvifCamera;
 using NVR.Video.Services;
 
 namespace NVR.Tests;
@@ -43,12 +44,12 @@ public class RecordingTests : IDisposable
         await _settings.SaveAsync(settings);
     }
 
-    private Task<Camera> AddCameraAsync(RecordingSettings settings, bool supportsEvents = false) =>
+    private Task<Camera> AddCameraAsync(RecordingSettings settings, bool supportsEvents = false, int? onvifPort = null) =>
         _cameras.AddAsync(new Camera
         {
             Name = "Front Door",
             Host = "127.0.0.1",
-            OnvifPort = _fixture.Options.Port,
+            OnvifPort = onvifPort ?? _fixture.Options.Port,
             Username = _fixture.Options.Username,
             EncryptedPassword = _protector.Protect(_fixture.Options.Password),
             StreamUri = _fixture.Camera.StreamUri,
@@ -127,6 +128,29 @@ public class RecordingTests : IDisposable
         await _coordinator.TickAsync(CancellationToken.None);
 
         Assert.True(await CameraFixture.WaitUntilAsync(() => _coordinator.IsCameraRecording(camera.Id), _fixture.Options.MotionPeriod * 4));
+    }
+
+    [Fact]
+    public async Task MotionByOnvifEvents_ResolvesTheEventsAddressOnTheTickAfterTheCameraAnswersAgain()
+    {
+        await UseMediaRootAsync();
+        var options = new OnvifCameraOptions
+        {
+            Port = CameraFixture.FreePort(), VideoPort = CameraFixture.FreePort(), Username = _fixture.Options.Username,
+            Password = _fixture.Options.Password, MotionPeriod = _fixture.Options.MotionPeriod, Discovery = false,
+        };
+        var camera = await AddCameraAsync(new RecordingSettings
+        {
+            Mode = RecordingMode.MotionTriggered, MotionSource = MotionSource.OnvifEvents,
+        }, supportsEvents: true, onvifPort: options.Port);
+
+        // Nothing answers on the camera's ONVIF port yet.
+        await _coordinator.TickAsync(CancellationToken.None);
+        using var device = new OnvifCameraStandIn(options);
+        device.Start();
+        await _coordinator.TickAsync(CancellationToken.None);
+
+        Assert.True(await CameraFixture.WaitUntilAsync(() => _coordinator.IsCameraRecording(camera.Id), options.MotionPeriod * 4));
     }
 
     [Fact]

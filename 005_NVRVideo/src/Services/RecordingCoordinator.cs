@@ -99,6 +99,14 @@ public class RecordingCoordinator : IDisposable
         // open segment, while any difference discards and rebuilds it.
         if (_active.TryGetValue(camera.Id, out var existing) && existing.AppliedSettings == snapshot)
         {
+            // An events address that could not be resolved at start is looked up again, without
+            // restarting the session.
+            if (existing.OnvifEventsPending && await TryResolveEventsUrlAsync(camera, ct) is { } retriedEventsUrl)
+            {
+                existing.MotionSession!.StartOnvifEvents(retriedEventsUrl, camera.Username, _credentialProtector.Unprotect(camera.EncryptedPassword));
+                existing.OnvifEventsPending = false;
+            }
+
             return; // already running with the right config
         }
 
@@ -145,22 +153,25 @@ public class RecordingCoordinator : IDisposable
 
         // "is A or B && c" parses as "(is A or B) && c", so the ONVIF capability flag applies only
         // to the event sources.
+        var onvifEventsPending = false;
         if (settings.MotionSource is MotionSource.OnvifEvents or MotionSource.Either && camera.SupportsOnvifEvents)
         {
             var eventsUrl = await TryResolveEventsUrlAsync(camera, ct);
             // If the events address cannot be resolved, the session keeps running with frame-diff
-            // only, or with no trigger when ONVIF was the sole source; the next tick does not
-            // retry, because the snapshot still matches.
+            // only, or with no trigger when ONVIF was the sole source, and the next tick retries.
             if (eventsUrl is not null)
             {
                 motionSession.StartOnvifEvents(eventsUrl, camera.Username, cameraPassword);
             }
+
+            onvifEventsPending = eventsUrl is null;
         }
 
         _active[camera.Id] = new ActiveCameraRecording
         {
             AppliedSettings = snapshot,
             MotionSession = motionSession,
+            OnvifEventsPending = onvifEventsPending,
         };
     }
 
