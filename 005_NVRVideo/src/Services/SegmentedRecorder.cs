@@ -30,8 +30,9 @@ public class SegmentedRecorder : IDisposable
     private string? _currentFilePath;
     private DateTimeOffset _currentSegmentStart;
     private bool _disposed;
+    private readonly object _segmentLock = new();
 
-    /// <summary>Raised when the recording stream reports an error.</summary>
+    /// <summary>Raised when the recording stream reports an error or a segment's clip row cannot be saved.</summary>
     public event EventHandler<string>? Error;
 
     public SegmentedRecorder(
@@ -54,16 +55,19 @@ public class SegmentedRecorder : IDisposable
     {
         _streamUri = streamUri;
         OpenNewSegment();
-        // The timer fires on a thread-pool thread, so Rotate can run alongside Stop or Dispose on
-        // another thread; the _disposed checks narrow that window but do not take a lock.
+        // The timer fires on a thread-pool thread, so Rotate and Stop take the same lock, and a
+        // rotation that waited for a Stop finds the timer gone and opens nothing.
         _rotationTimer = new Timer(_ => Rotate(), null, _segmentDuration, _segmentDuration);
     }
 
     private void Rotate()
     {
-        if (_disposed) return;
-        CloseCurrentSegment();
-        OpenNewSegment();
+        lock (_segmentLock)
+        {
+            if (_disposed || _rotationTimer is null) return;
+            CloseCurrentSegment();
+            OpenNewSegment();
+        }
     }
 
     private void OpenNewSegment()
@@ -145,15 +149,21 @@ public class SegmentedRecorder : IDisposable
             FileSizeBytes = fileSize,
         };
 
-        // Fire-and-forget save: the next segment starts recording without waiting for it.
-        _ = _clipRepository.AddAsync(clip);
+        // Fire-and-forget save: the next segment starts recording without waiting for it; a failed
+        // save is reported through Error.
+        _ = _clipRepository.AddAsync(clip).ContinueWith(
+            t => Error?.Invoke(this, $"Could not save the clip row for {filePath}: {t.Exception!.GetBaseException().Message}"),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 
     public void Stop()
     {
-        _rotationTimer?.Dispose();
-        _rotationTimer = null;
-        CloseCurrentSegment();
+        lock (_segmentLock)
+        {
+            _rotationTimer?.Dispose();
+            _rotationTimer = null;
+            CloseCurrentSegment();
+        }
     }
 
     private static string EscapeSoutPath(string path) =>
