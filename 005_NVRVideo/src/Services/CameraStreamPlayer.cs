@@ -26,6 +26,7 @@ public class CameraStreamPlayer : IDisposable
     private Uri? _streamUri;
     private int _backoffIndex;
     private bool _disposed;
+    private readonly object _connectLock = new();
 
     /// <summary>Begins playback of <paramref name="streamUri"/>, reconnecting on failures.</summary>
     public void Start(Uri streamUri)
@@ -42,18 +43,22 @@ public class CameraStreamPlayer : IDisposable
 
     private void Connect()
     {
-        if (_disposed || _streamUri is null) return;
+        // Dispose takes the same lock to set _disposed, so it waits for an attempt in progress.
+        lock (_connectLock)
+        {
+            if (_disposed || _streamUri is null) return;
 
-        StatusChanged?.Invoke(this, "Connecting…");
+            StatusChanged?.Invoke(this, "Connecting…");
 
-        // Each attempt builds a fresh Media with its options and releases the previous one.
-        _media?.Dispose();
-        _media = new Media(LibVlcRuntime.Instance, _streamUri);
-        // Force TCP interleaved RTSP — the most NAT/guest-network friendly
-        // transport, important when the viewer is a phone on the same LAN.
-        _media.AddOption(":rtsp-tcp");
-        _media.AddOption(":network-caching=800");
-        Player.Play(_media);
+            // Each attempt builds a fresh Media with its options and releases the previous one.
+            _media?.Dispose();
+            _media = new Media(LibVlcRuntime.Instance, _streamUri);
+            // Force TCP interleaved RTSP — the most NAT/guest-network friendly
+            // transport, important when the viewer is a phone on the same LAN.
+            _media.AddOption(":rtsp-tcp");
+            _media.AddOption(":network-caching=800");
+            Player.Play(_media);
+        }
     }
 
     private void OnPlaying(object? sender, EventArgs e)
@@ -87,7 +92,7 @@ public class CameraStreamPlayer : IDisposable
             {
                 await Task.Delay(delay, token);
                 // The check catches a cancellation that lands just as the delay finishes. Connect
-                // also rechecks _disposed.
+                // also rechecks _disposed under the lock Dispose takes.
                 if (!token.IsCancellationRequested) Connect();
             }
             catch (TaskCanceledException)
@@ -99,8 +104,11 @@ public class CameraStreamPlayer : IDisposable
 
     public void Dispose()
     {
-        if (_disposed) return;
-        _disposed = true;
+        lock (_connectLock)
+        {
+            if (_disposed) return;
+            _disposed = true;
+        }
 
         // Cancel first so pending reconnect delays end before the player is torn down.
         _lifetimeCts?.Cancel();
