@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Xml.Linq;
 
 namespace NVR.Onvif;
@@ -20,7 +19,7 @@ internal static class OnvifNamespaces
     public static readonly XNamespace Wsse  = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
     public static readonly XNamespace Wsu   = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd";
     /// <summary>
-    /// Not used by the files here.
+    /// The WS-Discovery namespace of probe and probe-match messages.
     /// </summary>
     public static readonly XNamespace Wsdd  = "http://schemas.xmlsoap.org/ws/2005/04/discovery";
     /// <summary>

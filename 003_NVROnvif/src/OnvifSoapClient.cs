@@ -187,7 +187,7 @@ public class OnvifSoapClient
 
         using var content = new StringContent(
             new XDocument(envelope).ToString(),
-            System.Text.Encoding.UTF8,
+            Encoding.UTF8,
             "application/soap+xml");
 
         using var httpResponse = await _httpClient.PostAsync(url, content, ct);

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace NVR.Onvif;
 
 /// Fields read from GetDeviceInformation.
@@ -12,7 +9,7 @@ public record OnvifProfile(string Token, string Name);
 /// XAddrs from GetCapabilities. Only the archive-relevant services are surfaced.
 public record OnvifCapabilities(string MediaXAddr, string EventsXAddr);
 
-/// Single motion-state sample emitted by GetPullPointMessages.
+/// Single motion-state sample read from PullMessages.
 public record OnvifMotionState(bool IsMotion, DateTimeOffset Timestamp);
 
 /// A device that answered the WS-Discovery multicast.
