@@ -83,11 +83,11 @@ public class CameraTestService : ICameraTestService
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
-            return StreamNegotiationFailed($"Could not read camera media profiles. ({ex.Message})");
+            return NoStreamProfile($"Could not read camera media profiles. ({ex.Message})");
         }
 
         if (profiles.Count == 0)
-            return StreamNegotiationFailed("Camera returned no media profiles.");
+            return NoStreamProfile("Camera returned no media profiles.");
 
         // Only the first profile is probed and returned as the stream profile.
         var profile = profiles[0];
@@ -101,11 +101,11 @@ public class CameraTestService : ICameraTestService
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
-            return StreamNegotiationFailed($"Could not retrieve the RTSP stream URI. ({ex.Message})");
+            return NoStreamProfile($"Could not retrieve the RTSP stream URI. ({ex.Message})");
         }
 
         if (string.IsNullOrWhiteSpace(streamUri))
-            return StreamNegotiationFailed("Camera did not return a stream URI.");
+            return NoStreamProfile("Camera did not return a stream URI.");
 
         // A camera counts as supporting events only when it reports a non-blank events address.
         var supportsEvents = !string.IsNullOrWhiteSpace(capabilities.EventsXAddr);
@@ -131,7 +131,7 @@ public class CameraTestService : ICameraTestService
 
         return new CameraTestResultInfo(
             Success: true,
-            FailureStage: NVR.Core.Enums.TestFailureStage.None,
+            FailureStage: TestFailureStage.None,
             Message: successMessage,
             StreamUri: streamUri,
             Manufacturer: deviceInfo.Manufacturer,
@@ -224,7 +224,7 @@ public class CameraTestService : ICameraTestService
     private static CameraTestResultInfo AuthenticationFailed(string message) =>
         Failure(TestFailureStage.AuthenticationFailed, message);
 
-    private static CameraTestResultInfo StreamNegotiationFailed(string message) =>
+    private static CameraTestResultInfo NoStreamProfile(string message) =>
         Failure(TestFailureStage.NoStreamProfile, message);
 
     /// <summary>
