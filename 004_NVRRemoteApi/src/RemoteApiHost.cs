@@ -100,7 +100,7 @@ public class RemoteApiHost : IAsyncDisposable
         {
             var cameraRepository = appServices.GetRequiredService<ICameraRepository>();
             var credentialProtector = appServices.GetRequiredService<ICredentialProtector>();
-            var loggerFactory = appServices.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>();
+            var loggerFactory = appServices.GetRequiredService<ILoggerFactory>();
             var logger = loggerFactory.CreateLogger("RemoteStream");
 
             var camera = await cameraRepository.GetByIdAsync(id, context.RequestAborted);
@@ -114,7 +114,7 @@ public class RemoteApiHost : IAsyncDisposable
         }).RequireAuthorization();
     }
 
-    private static async Task StreamMjpegAsync(Camera camera, ICredentialProtector credentialProtector, HttpContext context, Microsoft.Extensions.Logging.ILogger logger)
+    private static async Task StreamMjpegAsync(Camera camera, ICredentialProtector credentialProtector, HttpContext context, ILogger logger)
     {
         const string boundary = "nvrframe";
         context.Response.ContentType = $"multipart/x-mixed-replace; boundary={boundary}";

@@ -1,7 +1,6 @@
 using NVR.Video.Services;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 
