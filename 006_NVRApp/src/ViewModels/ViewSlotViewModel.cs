@@ -31,7 +31,7 @@ public partial class ViewSlotViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool _isActivelyRecording;
 
-    /// <summary>Aufzeichnung ist pausiert, obwohl der Zeitplan laufen würde.</summary>
+    /// <summary>Recording is paused although the camera would otherwise be recording.</summary>
     [ObservableProperty]
     private bool _isRecordingPaused;
 
