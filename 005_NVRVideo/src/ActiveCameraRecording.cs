@@ -1,6 +1,3 @@
-using NVR.Core.Entities;
-using NVR.Core.Enums;
-using NVR.Core.Interfaces;
 using NVR.Video.Services;
 
 namespace NVR.Video;
